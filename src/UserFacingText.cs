@@ -3,6 +3,7 @@
  * CatalogFailure picks a hint by exception type and hands any other InvalidOperationException text
  * to Message, which picks a hint by searching for known phrases and terms.
  */
+using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Net.Sockets;
