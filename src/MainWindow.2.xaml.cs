@@ -131,7 +131,7 @@ public partial class MainWindow : Window
             removeButton.SetValue(FrameworkElement.StyleProperty, owner.FindResource("SecondaryButton"));
             // The handler sits on the template, so each generated button finds its row through the
             // DataContext it inherits from the list item.
-            removeButton.AddHandler(Button.ClickEvent, new RoutedEventHandler(
+            removeButton.AddHandler(System.Windows.Controls.Button.ClickEvent, new RoutedEventHandler(
                 (sender, e) =>
                 {
                     if (sender is Button memberRemove && memberRemove.DataContext is FriendRow row)

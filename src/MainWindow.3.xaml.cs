@@ -106,6 +106,7 @@ public partial class MainWindow : Window
             composerCreate = new Button { Content = "สร้างกลุ่ม", HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0, 8, 0, 0) };
             panel.Children.Add(new TextBlock { Text = $"เชื่อมต่อเครื่อง {number:00}", FontWeight = FontWeights.Bold, FontSize = 20, Margin = new Thickness(0,0,0,10) });
             devices.MinWidth = 240;
+            devices.ItemTemplate = DeviceLabelTemplate();
             panel.Children.Add(devices);
             editable.Add(devices);
             panel.Children.Add(autoMirror);
@@ -131,7 +132,7 @@ public partial class MainWindow : Window
             speed.SelectedIndex = 1;
             signupPage.Children.Add(new TextBlock { Text = "ข้อมูลบัญชี", FontSize = 18, FontWeight = FontWeights.SemiBold, Margin=new Thickness(0,8,0,4) });
             signupPage.Children.Add(new TextBlock { Text = "ใช้เบอร์ไทย (+66) · รองรับ LINE ภาษาอังกฤษบน emulator", TextWrapping = TextWrapping.Wrap, Foreground = Brushes.SlateGray, Margin = new Thickness(0, 0, 0, 14) });
-            var fields = new UniformGrid { Columns = BuildEdition.IsDeveloper ? 1 : 2 };
+            fields = new UniformGrid { Columns = BuildEdition.IsDeveloper ? 1 : 2 };
             signupPage.Children.Add(fields);
             AddFieldRow("", phone); AddFieldRow("", name);
             AddFieldRow("", password); AddFieldRow("", passwordConfirm);
@@ -145,10 +146,10 @@ public partial class MainWindow : Window
             signupPage.Children.Add(new Expander { Header = "ตัวเลือกเพื่อนและการใช้ข้อมูล", Content = optionsPanel, Margin = new Thickness(0, 0, 0, 8) });
             signupPage.Children.Add(new TextBlock { Text = "รหัสยืนยันจาก SMS · OTP 6 หลัก", Margin = new Thickness(0,8,0,0) });
             signupPage.Children.Add(otp);
-            var otpHint = new TextBlock { Text = "ยังไม่ได้กรอก OTP", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0,0,0,8) };
+            otpHint = new TextBlock { Text = "ยังไม่ได้กรอก OTP", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0,0,0,8) };
             signupPage.Children.Add(otpHint);
             otp.PasswordChanged += UpdateOtpHint;
-            var signupActions = new WrapPanel { Margin = new Thickness(0,12,0,0) };
+            signupActions = new WrapPanel { Margin = new Thickness(0,12,0,0) };
             panel.Children.Insert(panel.Children.IndexOf(tabs), signupActions);
             Button(signupActions, "▶  เริ่มสมัคร / ทำต่อ", RunRegistrationStandard);
             Button(signupActions, "พักงาน", StopDevice).SetResourceReference(FrameworkElement.StyleProperty, "SecondaryButton");
@@ -156,9 +157,9 @@ public partial class MainWindow : Window
             confirmAccount.Visibility = Visibility.Collapsed;
             tabs.SelectionChanged += UpdateSignupVisibility;
             StackPanel groupPage = AddTab("เพิ่มเพื่อน");
-            StackPanel groupSetup = AddTab(BuildEdition.IsDeveloper ? "กลุ่ม / ภาพ" : "สร้างกลุ่ม");
+            groupSetup = AddTab(BuildEdition.IsDeveloper ? "กลุ่ม / ภาพ" : "สร้างกลุ่ม");
             AddFriendGroupPlanner(groupPage, groupSetup);
-            var friendActions = new WrapPanel { Margin = new Thickness(0,0,0,6) };
+            friendActions = new WrapPanel { Margin = new Thickness(0,0,0,6) };
             if (!BuildEdition.IsDeveloper) friendActions.Visibility = Visibility.Collapsed;
             tabs.SelectionChanged += UpdateFriendVisibility;
             friendRunButton = Button(friendActions, "▶  อัตโนมัติ / ทำต่อ", BuildEdition.IsDeveloper ? RunFriendGroup : ConfirmGroupCreation);

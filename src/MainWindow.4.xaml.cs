@@ -219,12 +219,7 @@ public partial class MainWindow
                 IFriendGroupDataSource source = new InMemoryFriendGroupDataSource(new FriendGroupPlan(SelectedFriendTargets(), createGroup.IsChecked == true, group.Text.Trim(), (GroupImageKind)groupImageKind.SelectedIndex, groupImagePath.Text, visibleFriends.IsChecked == true, builtInBackground.IsChecked == true));
                 var plan = await source.LoadAsync(token);
                 plan.Validate();
-                var profilePath = Path.Combine(AppContext.BaseDirectory, "profiles", "friend-group.calibrated.json");
-                if (!File.Exists(profilePath))
-                {
-                    throw new InvalidOperationException("ยังไม่พร้อมทำงานอัตโนมัติ กรุณาติดต่อผู้ดูแล · ระหว่างนี้ใช้ปุ่มควบคุมเองได้");
-                }
-                var profile = FriendGroupAutomationProfile.Load(await File.ReadAllTextAsync(profilePath, token));
+                var profile = await LoadProfileAsync(token);
                 var session = profile.CreateSession(serial, plan, await owner.adb.LineVersionAsync(serial, token));
                 if (owner.reservations.TryGetValue(serial, out var existingReservation) && !ReferenceEquals(existingReservation, this))
                 {
@@ -405,6 +400,10 @@ public partial class MainWindow
             public event PropertyChangedEventHandler? PropertyChanged;
             public string LineId { get; set; } = "";
             public string ExpectedDisplayName { get; set; } = "";
+            public string Name { get => ExpectedDisplayName; set => ExpectedDisplayName = value; }
+            public string PreferredName { get => ExpectedDisplayName; set => ExpectedDisplayName = value; }
+            public string MemoName { get; set; } = "";
+            public string ConfidenceLabel => SelectionNote;
         }
     }
 }
