@@ -79,8 +79,12 @@ public sealed class AdbClient
     public Task SwipeAsync(string serial, int x1, int y1, int x2, int y2, CancellationToken token)
         => RunAsync(token, 20, "-s", serial, "shell", "input", "swipe", $"{x1}", $"{y1}", $"{x2}", $"{y2}", "300");
 
-    public Task PushAsync(string serial, string localPath, string remotePath, CancellationToken token)
-        => RunAsync(token, 60, "-s", serial, "push", localPath, remotePath);
+    /// Copies a file to the phone and has the media scanner list it, so the gallery picker shows it.
+    public async Task PushAsync(string serial, string localPath, string remotePath, CancellationToken token)
+    {
+        await RunAsync(token, 60, "-s", serial, "push", localPath, remotePath);
+        await RunAsync(token, 20, "-s", serial, "shell", "am", "broadcast", "-a", "android.intent.action.MEDIA_SCANNER_SCAN_FILE", "-d", "file://" + remotePath);
+    }
 
     public static void ValidateAsciiInput(string text)
     {

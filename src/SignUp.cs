@@ -43,12 +43,7 @@ public partial class MainWindow
                 var result = await panel.registration.RunAsync(panel.owner.adb, message => panel.status.Text = UserFacingText.Message(message), confirmExistingAccount, token);
                 panel.registrationResult = result;
                 panel.confirmAccount.Visibility = result.Status == RegistrationStatus.ExistingAccount ? Visibility.Visible : Visibility.Collapsed;
-                panel.status.Text = result.Status switch
-                {
-                    RegistrationStatus.WaitingForOtp => "รอ OTP · กรอกรหัสจาก SMS แล้วกดเริ่มสมัคร / ทำต่อ",
-                    RegistrationStatus.ExistingAccount => "LINE เตือนว่ามีบัญชีเดิม · ตรวจหน้าจอแล้วกดยืนยันบัญชีเดิมหากต้องการทำต่อ",
-                    _ => "สมัครบัญชีเสร็จแล้ว · ตรวจผลบนมือถือ",
-                };
+                panel.status.Text = result.Message;
                 if (result.Status == RegistrationStatus.Completed)
                 {
                     panel.otp.Clear();
