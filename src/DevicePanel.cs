@@ -84,9 +84,7 @@ public partial class MainWindow
         static void ApplyGrayButtonStyle(Button button) => button.SetResourceReference(FrameworkElement.StyleProperty, "SecondaryButton");
 
         static void AttachDeviceButton(Button button, Func<Task> action)
-        {
-            button.Click += async (_, _) => { try { await action(); } catch (Exception) { MessageBox.Show("ดำเนินการไม่สำเร็จ โปรดตรวจการเชื่อมต่อมือถือแล้วลองอีกครั้ง"); } };
-        }
+            => button.Click += async (_, _) => { try { await action(); } catch (Exception) { MessageBox.Show("ดำเนินการไม่สำเร็จ โปรดตรวจการเชื่อมต่อมือถือแล้วลองอีกครั้ง"); } };
 
         void Row(Panel parent, string label, Control control)
         {

@@ -122,7 +122,7 @@ public partial class MainWindow
         private static Button Button(Panel parent, string label, Func<Task> action)
         {
             var button = new Button { Content = label };
-            button.Click += async (_, _) => { try { await action(); } catch (Exception) { MessageBox.Show("ดำเนินการไม่สำเร็จ โปรดตรวจการเชื่อมต่อมือถือแล้วลองอีกครั้ง"); } };
+            AttachDeviceButton(button, action);
             parent.Children.Add(button);
             return button;
         }
