@@ -154,13 +154,13 @@ public partial class MainWindow
 
         async Task ShowFriendCacheAsync(string? serial)
         {
-            if (serial is null) return;
-            if (!owner.friendCache.TryGetValue(serial, out var page))
+            FriendCatalogPage? page = null;
+            if (serial is not null && !owner.friendCache.TryGetValue(serial, out page))
             {
                 try { page = await owner.persistedFriendCache.LoadAsync(serial); }
                 catch (Exception exception) when (exception is IOException or System.Text.Json.JsonException) { page = null; }
-                if (page is null || (devices.SelectedItem as Device)?.Serial != serial) return;
-                owner.friendCache[serial] = page;
+                if ((devices.SelectedItem as Device)?.Serial != serial) return;
+                if (page is not null) owner.friendCache[serial] = page;
             }
             ShowCatalogPage(page, "รายชื่อที่บันทึกไว้");
         }
@@ -184,11 +184,17 @@ public partial class MainWindow
             }
         }, "friends_groups");
 
-        void ShowCatalogPage(FriendCatalogPage page, string source)
+        /// A null page clears the previous device's names.
+        void ShowCatalogPage(FriendCatalogPage? page, string source)
         {
             // Rows typed by hand stay; rows from the phone are replaced, keeping who was chosen.
             var chosen = friendRows.Where(row => row.FromDevice && row.IncludeInGroup).Select(row => row.ExpectedDisplayName).ToHashSet();
             foreach (var row in friendRows.Where(row => row.FromDevice).ToArray()) friendRows.Remove(row);
+            if (page is null)
+            {
+                catalogStatus.Text = "ยังไม่ได้อ่านรายชื่อจากเครื่องนี้ · กดอัปเดตรายชื่อจาก LINE";
+                return;
+            }
             var counts = page.Names.GroupBy(name => name, StringComparer.Ordinal).ToDictionary(names => names.Key, names => names.Count());
             foreach (var name in page.Names)
                 friendRows.Add(new FriendRow { FromDevice = true, ExpectedDisplayName = name, IncludeInGroup = chosen.Contains(name), Ambiguous = counts[name] > 1 });
