@@ -221,12 +221,8 @@ public partial class MainWindow
                 plan.Validate();
                 var profile = await LoadProfileAsync(token);
                 var session = profile.CreateSession(serial, plan, await owner.adb.LineVersionAsync(serial, token));
-                if (owner.reservations.TryGetValue(serial, out var existingReservation) && !ReferenceEquals(existingReservation, this))
-                {
-                    throw new InvalidOperationException("เครื่องนี้มีงานอยู่อีกช่อง");
-                }
+                Reserve(serial);
                 friendGroupSession = session;
-                owner.reservations[serial] = this;
             }
 
             if (friendGroupSession.Completed)
@@ -241,6 +237,16 @@ public partial class MainWindow
                 status.Text = "ทำงานครบแล้ว · ตรวจผลบนมือถือก่อนเริ่มงานใหม่";
             }
         }, "friends_groups");
+
+        /// Claims the phone for this panel's session; another panel's claim refuses it.
+        private void Reserve(string serial)
+        {
+            if (owner.reservations.TryGetValue(serial, out var existingReservation) && !ReferenceEquals(existingReservation, this))
+            {
+                throw new InvalidOperationException("เครื่องนี้มีงานอยู่อีกช่อง");
+            }
+            owner.reservations[serial] = this;
+        }
 
         private async Task OpenScreen(bool control)
         {

@@ -26,12 +26,8 @@ public partial class MainWindow
                     var profile = await LoadProfileAsync(token);
                     var session = profile.CreateRegistration(serial, input, await panel.owner.adb.LineVersionAsync(serial, token),
                         TimeSpan.FromSeconds(panel.speed.SelectedIndex == 0 ? 1 : 0.25));
-                    if (panel.owner.reservations.TryGetValue(serial, out var reserved) && !ReferenceEquals(reserved, panel))
-                    {
-                        throw new InvalidOperationException("เครื่องนี้มีงานอยู่อีกช่อง");
-                    }
+                    panel.Reserve(serial);
                     panel.registration = session;
-                    panel.owner.reservations[serial] = panel;
                 }
                 else if (otp.Length > 0)
                 {
