@@ -20,7 +20,7 @@ public sealed class MembershipClient { private readonly bool requireUserAccount;
  /// The default client refuses redirects and gives up after 12 seconds. A supplied HttpClient needs
  /// its own base address, because every request path here is relative.
  /// </summary>
- public MembershipClient(HttpClient? http=null,IMembershipStorage? storage=null,bool requireUserAccount=false){this.http=http??new HttpClient(new HttpClientHandler{AllowAutoRedirect=false}){BaseAddress=new Uri("https://licensing.example/"),Timeout=TimeSpan.FromSeconds(12)};this.storage=storage??new ProtectedMembershipStorage();this.requireUserAccount=requireUserAccount;}
+ public MembershipClient(HttpClient? http=null,IMembershipStorage? storage=null,bool requireUserAccount=false){this.http=http??new HttpClient(new HttpClientHandler{AllowAutoRedirect=false}){BaseAddress=new Uri(Environment.GetEnvironmentVariable("OA_LICENSING_URL")??"https://licensing.example/"),Timeout=TimeSpan.FromSeconds(12)};this.storage=storage??new ProtectedMembershipStorage();this.requireUserAccount=requireUserAccount;}
  /// <summary>
  /// The gate lets one operation run at a time. checkedAt measures the time since the last
  /// successful entitlement result and is reset whenever that result is dropped.

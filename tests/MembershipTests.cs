@@ -1,5 +1,6 @@
 /*
- * MembershipClient against the licensing server stand-in, started in this process on a free port.
+ * MembershipClient, built as the window builds it, against the licensing server stand-in, started in this
+ * process on a free port that OA_LICENSING_URL points it at.
  */
 using System.Net;
 using Microsoft.AspNetCore.Builder;
@@ -11,9 +12,11 @@ public sealed class LicensingServerFixture : IAsyncLifetime
 {
     readonly WebApplication app = LicensingStandIn.Create(["--urls", "http://127.0.0.1:0"]);
 
-    public Uri Address => new(app.Urls.First() + "/");
-
-    public Task InitializeAsync() => app.StartAsync();
+    public async Task InitializeAsync()
+    {
+        await app.StartAsync();
+        Environment.SetEnvironmentVariable("OA_LICENSING_URL", app.Urls.First() + "/");
+    }
 
     public Task DisposeAsync() => app.DisposeAsync().AsTask();
 }
@@ -27,11 +30,11 @@ sealed class MemoryStorage : IMembershipStorage
     public void Save(MembershipCredentials value) => Value = value;
 }
 
-public class MembershipTests(LicensingServerFixture server) : IClassFixture<LicensingServerFixture>
+public class MembershipTests : IClassFixture<LicensingServerFixture>
 {
     const string Password = "correct horse 1";
 
-    MembershipClient Client(MemoryStorage storage) => new(new HttpClient { BaseAddress = server.Address }, storage);
+    static MembershipClient Client(MemoryStorage storage) => new(storage: storage);
 
     static string NewEmail() => $"u{Guid.NewGuid():N}@example.com";
 
@@ -126,7 +129,7 @@ public class MembershipTests(LicensingServerFixture server) : IClassFixture<Lice
     public async Task AccountModeNoticeMarksBillForReview()
     {
         var storage = new MemoryStorage();
-        var client = new MembershipClient(new HttpClient { BaseAddress = server.Address }, storage, requireUserAccount: true);
+        var client = new MembershipClient(storage: storage, requireUserAccount: true);
         await client.AuthenticateAsync(NewEmail(), Password, "Ann");
         await client.NotifyAsync("REF-2");
         Assert.Equal("pending_review", Assert.Single(await client.ListBillsAsync()).Status);
