@@ -94,12 +94,17 @@ public sealed class FriendGroupAutomationProfile
         }
         var selector = Target(data.Catalog.Name);
         var names = new List<string>();
-        var seen = new HashSet<string>(StringComparer.Ordinal);
+        var counts = new Dictionary<string, int>(StringComparer.Ordinal);
         for (int pass = 0; pass < data.Catalog.MaxPasses; pass++)
         {
             int before = names.Count;
+            var onScreen = new Dictionary<string, int>(StringComparer.Ordinal);
             foreach (var node in (await adb.ScreenAsync(serial, token)).Nodes.Where(node => ProfileSteps.Matches(node, selector)))
-                if (node.Text.Trim() is { Length: > 0 } name && seen.Add(name)) names.Add(name);
+                if (node.Text.Trim() is { Length: > 0 } name && (onScreen[name] = onScreen.GetValueOrDefault(name) + 1) > counts.GetValueOrDefault(name))
+                {
+                    counts[name] = onScreen[name];
+                    names.Add(name);
+                }
             if (names.Count == before) break;
             var swipe = data.Catalog.Swipe;
             await adb.SwipeAsync(serial, swipe[0], swipe[1], swipe[2], swipe[3], token);

@@ -81,7 +81,7 @@ public sealed class FriendGroupTests : IDisposable
     {
         Screen("content-desc='Home'", "text='Friends'", Name + "'Ann'", Name + "'บี'", Name + "'Ann'");
         var page = await profile.ReadCatalogAsync(adb, "P1", default);
-        Assert.Equal(["Ann", "บี"], page.Names);
+        Assert.Equal(["Ann", "บี", "Ann"], page.Names);
         Assert.Equal("26.16.0", page.LineVersion);
         Assert.Single(Log, line => line.StartsWith("shell input swipe"));
     }
