@@ -92,10 +92,21 @@ public partial class MainWindow
             createPanel.Children.Add(builtInBackground);
             postSignupEditable.Add(builtInBackground);
             Row(createPanel, "ไฟล์ภาพ", groupImagePath);
+            if (BuildEdition.IsDeveloper)
+            {
+                Row(createPanel, "รูป Profile ใน LINE", profileImagePath);
+                Row(createPanel, "รูปหน้าแรก LINE", homeBackgroundPath);
+            }
             var imageButtons = new WrapPanel();
             createPanel.Children.Add(imageButtons);
             var picker = Button(imageButtons, "เลือกภาพ…", PickImageAsync);
             postSignupEditable.Add(picker);
+            if (BuildEdition.IsDeveloper)
+            {
+                Button(imageButtons, "รีเซ็ตรูป Profile เดิม", socialImage.ResetProfileImageAsync);
+                Button(imageButtons, "ล้างพื้นหลัง Soho", socialImage.RemoveHomeBackgroundAsync);
+                Button(imageButtons, "รัน 3 รูปที่เลือก", socialImage.SetAllImagesAsync);
+            }
             if (!BuildEdition.IsDeveloper)
             {
                 foreach (var hidden in createPanel.Children.OfType<FrameworkElement>().ToArray())

@@ -1,6 +1,6 @@
 /*
  * The shipped automation profile driving the stand-in phone: group creation, resume after a pause,
- * refused targets and versions, friend-list reading and its cache, plan checks, and LINE sign-up.
+ * refused targets and versions, the image actions, friend-list reading and its cache, plan checks, and LINE sign-up.
  */
 using OaPlatform.Core;
 
@@ -75,6 +75,21 @@ public sealed class FriendGroupTests : IDisposable
     [Fact]
     public void CreateSession_RefusesAnUnlistedLineVersion()
         => Assert.Contains("เวอร์ชัน LINE", Assert.Throws<InvalidOperationException>(() => profile.CreateSession("P1", TwoMembers, "13.4.0")).Message);
+
+    [Fact]
+    public async Task CreateImageSession_PushesEachChosenImage_AndRefusesNone()
+    {
+        Screen("content-desc='Home'", "resource-id='jp.naver.line.android:id/my_name'", "content-desc='Profile photo'", "content-desc='Background image'",
+            "text='Choose from gallery'", "resource-id='jp.naver.line.android:id/gallery_thumbnail'", "text='Done'");
+        var image = Path.Combine(dir, "image.png");
+        File.WriteAllText(image, "png");
+        var none = Assert.Throws<ArgumentException>(() => profile.CreateImageSession("P1", SocialImageAction.SetImages, "26.16.0", "", " ", ""));
+        Assert.Equal("เลือกรูปอย่างน้อยหนึ่งรูป", none.Message);
+        await profile.CreateImageSession("P1", SocialImageAction.SetImages, "26.16.0", image, image, "").RunAsync(adb, _ => { }, default);
+        string[] Flow(string remote, int photo) => [$"push {image} {remote}", "shell am broadcast -a android.intent.action.MEDIA_SCANNER_SCAN_FILE -d file://" + remote,
+            Launch, Tap(0), Tap(1), Tap(photo), Tap(4), Tap(5), Tap(6)];
+        Assert.Equal([.. Flow("/sdcard/Pictures/oa-photo.png", 2), .. Flow("/sdcard/Pictures/oa-home.png", 3)], Log);
+    }
 
     [Fact]
     public async Task ReadCatalogAsync_ScrollsUntilAPassAddsNoName()
