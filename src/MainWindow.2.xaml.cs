@@ -50,14 +50,11 @@ public partial class MainWindow : Window
                 if (!e.WidthChanged || e.NewSize.Width <= 0)
                     return;
                 // Columns are intentionally unsized. Measure names instead of
-                // reserving a broad share for them.
-                double columnBudget = friendGrid.Columns.Where(
+                // reserving a broad share for them. The budget is the width of the other visible
+                // columns, each counted once; the name column is what is being sized.
+                double columnBudget = friendGrid.Columns.Skip(1).Where(
                         column => column.Visibility != Visibility.Collapsed)
                     .Sum(column => column.ActualWidth);
-                foreach (DataGridColumn column in friendGrid.Columns.Where(
-                             column => column.Visibility != Visibility.Collapsed))
-                    columnBudget += double.IsNaN(column.Width.DesiredValue)
-                        ? 0 : column.Width.DesiredValue;
                 // 12 is kept back from the host width along with the column budget; nothing is
                 // sized when nothing is left or the first column is not a text column.
                 double remaining = e.NewSize.Width - 12 - columnBudget;
