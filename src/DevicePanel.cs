@@ -1,7 +1,8 @@
 /*
  * The device panel's state and the members its other parts call: the fields the constructor in
- * MainWindow.3 assigns, the dashboard device card, the friend catalog (read through the profile
- * behind the licence gate, cached per device), the selected friend targets and the image actions.
+ * DevicePanel.CardLayout assigns, the dashboard device card, the friend catalog (read through the
+ * profile behind the licence gate, cached per device), the selected friend targets and the image
+ * actions.
  */
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -56,7 +57,8 @@ public partial class MainWindow
         string? mirrorSerial, rememberedDeviceSerial;
         int screenCloseVersion, deviceSelectionVersion;
 
-        // Inputs and buttons of the planning layout that only the constructor in MainWindow.5 lays out.
+        // Inputs and buttons of the planning layout that only the constructor in
+        // DevicePanel.PlanningLayout lays out.
         readonly TextBox whatsApp = new(), country = new(), title = new(), firstName = new(), lastName = new(), age = new(),
             birthday = new(), reference = new(), donor = new(), mail = new(), profileImagePath = new(), homeBackgroundPath = new();
         readonly CheckBox addFriendsOnly = new() { Content = "เพิ่มเพื่อนอย่างเดียว" };
