@@ -195,8 +195,8 @@ public partial class MainWindow : Window
 
                 // Keep editable selectors and control bindings attached while
                 // reparenting their producing controls into the dashboard card.
-                FrameworkElement retainedHeader = (FrameworkElement)panel.Children[0];
-                ((TextBlock)retainedHeader).FontSize = 20;
+                TextBlock retainedHeader = (TextBlock)panel.Children[0];
+                retainedHeader.FontSize = 20;
                 retainedHeader.Margin = new Thickness(0,0,0,10);
 
                 Root.Child = null;

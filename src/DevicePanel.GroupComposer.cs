@@ -108,7 +108,7 @@ public partial class MainWindow : Window
             selectionPanel.Children.Add(selectedEmpty);
             // A separate view over the same rows. Its filter shows only included rows that are not
             // Ambiguous, the same rule RefreshComposer uses for the count.
-            selectedMemberView = new((System.Collections.IList)friendRows)
+            selectedMemberView = new(friendRows)
             {
                 Filter = item => item is FriendRow row && row.IncludeInGroup && !row.Ambiguous
             };
@@ -196,10 +196,8 @@ public partial class MainWindow : Window
                 if (e.WidthChanged && sender is Grid grid)
                 {
                     bool wide = e.NewSize.Width >= 1040;
-                    GridLength selectedWidth = new(1.6, GridUnitType.Star);
-                    GridLength ruleWidth = new(1, GridUnitType.Star);
-                    grid.ColumnDefinitions[0].Width = wide ? selectedWidth : new GridLength(1, GridUnitType.Star);
-                    grid.ColumnDefinitions[1].Width = wide ? ruleWidth : new GridLength(0);
+                    grid.ColumnDefinitions[0].Width = wide ? new GridLength(1.6, GridUnitType.Star) : new GridLength(1, GridUnitType.Star);
+                    grid.ColumnDefinitions[1].Width = wide ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
                     Grid.SetRow(rightCard, wide ? 0 : 1);
                     Grid.SetColumn(rightCard, wide ? 1 : 0);
                     leftCard.Margin = wide ? new Thickness(0, 0, 12, 0) : new Thickness(0, 0, 0, 12);
